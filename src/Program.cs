@@ -52,7 +52,7 @@ internal class Program
             var connectionString = builder.BuildUserDbConnectionString(ctx.UserSchema);
             var logger = serviceProvider.GetRequiredService<ILogger<SYSAFEN_DatabaseService>>();
 
-            return new SYSAFEN_DatabaseService(connectionString, logger);
+            return new SYSAFEN_DatabaseService(connectionString, builder.BuildAuthDbConnectionString(connectionString), logger);
         });
 
         builder.Services.AddScoped<SYSAFEN_StrategySpecApplyService>();
@@ -69,6 +69,7 @@ internal class Program
             var apiKeyScheme = new OpenApiSecurityScheme
             {
                 Name = "X-API-Key",
+                Reference = new OpenApiReference { Type = ReferenceType.SecurityScheme, Id = "ApiKey" },
                 Type = SecuritySchemeType.ApiKey,
                 In = ParameterLocation.Header,
                 Description = "Public API Key"

@@ -41,9 +41,9 @@ internal sealed class SYSAFEN_BacktestPublicFacade
             // Cache lookup happens before any validation, so a replay returns the original status
             // and body even if the request body differs.
             var cached = await _idempotencyStore.TryGetAsync(ctx.ApiKeyName, "enqueue_backtest", idempotencyKey);
-            if (cached.Hit)
+            if (cached.found)
             {
-                return Results.Content(cached.ResponseJson, "application/json", System.Text.Encoding.UTF8, cached.StatusCode);
+                return Results.Content(cached.bodyJson, "application/json", System.Text.Encoding.UTF8, cached.statusCode);
             }
         }
 

@@ -74,7 +74,7 @@ internal static class SYSAFEN_Endpoints
         HttpContext httpContext,
         SYSAFEN_RunPublicFacade facade,
         long? strategyId,
-        string status,
+        string? status,
         int? limit,
         CancellationToken cancellationToken)
     {

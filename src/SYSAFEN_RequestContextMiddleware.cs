@@ -6,7 +6,7 @@ namespace LanbeBex;
 /// Resolves the API key to a request context and sets correlation headers for every authenticated
 /// or rejected request.
 /// </summary>
-internal sealed class BBT_RequestContextMiddleware
+internal sealed class SYSAFEN_RequestContextMiddleware
 {
     private const string ApiKeyHeaderName = "X-API-Key";
     private const string RequestIdHeaderName = "X-Request-Id";
@@ -16,12 +16,12 @@ internal sealed class BBT_RequestContextMiddleware
 
     private readonly RequestDelegate _next;
 
-    public BBT_RequestContextMiddleware(RequestDelegate next)
+    public SYSAFEN_RequestContextMiddleware(RequestDelegate next)
     {
         _next = next ?? throw new ArgumentNullException(nameof(next));
     }
 
-    public async Task Invoke(HttpContext context, BBT_ApiKeyRegistry registry, ILogger<BBT_RequestContextMiddleware> logger)
+    public async Task Invoke(HttpContext context, SYSAFEN_ApiKeyRegistry registry, ILogger<SYSAFEN_RequestContextMiddleware> logger)
     {
         if (context == null) throw new ArgumentNullException(nameof(context));
         if (registry == null) throw new ArgumentNullException(nameof(registry));
@@ -63,7 +63,7 @@ internal sealed class BBT_RequestContextMiddleware
         requestContext.RequestId = EnsureRequestId(context);
 
         // Make context available for endpoints.
-        context.Items[typeof(BBT_RequestContext).FullName!] = requestContext;
+        context.Items[typeof(SYSAFEN_RequestContext).FullName!] = requestContext;
 
         logger.LogInformation(
             "Authenticated request: apiKeyName={ApiKeyName} userId={UserId} schema={Schema} requestId={RequestId} path={Path}",

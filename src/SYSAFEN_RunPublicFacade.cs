@@ -1,5 +1,5 @@
 using System.Linq;
-using BBT_McpServer.Services;
+using SYSAFEN_McpServer.Services;
 using Microsoft.AspNetCore.Http;
 
 namespace LanbeBex;
@@ -11,11 +11,11 @@ namespace LanbeBex;
 /// - a single run by id (e.g. after backtest completion)
 /// - a filtered list of recent runs
 /// </summary>
-internal sealed class BBT_RunPublicFacade
+internal sealed class SYSAFEN_RunPublicFacade
 {
-    private readonly BBT_DatabaseService _databaseService;
+    private readonly SYSAFEN_DatabaseService _databaseService;
 
-    public BBT_RunPublicFacade(BBT_DatabaseService databaseService)
+    public SYSAFEN_RunPublicFacade(SYSAFEN_DatabaseService databaseService)
     {
         _databaseService = databaseService ?? throw new ArgumentNullException(nameof(databaseService));
     }
@@ -26,7 +26,7 @@ internal sealed class BBT_RunPublicFacade
 
         // Relies on the middleware having stored the context; these routes are not under /health
         // or /swagger.
-        var ctx = httpContext.GetBbtRequestContext();
+        var ctx = httpContext.GetSysafenRequestContext();
 
         // Ids start at 1, so zero and negatives are rejected before any database call.
         if (runId <= 0)
@@ -51,7 +51,7 @@ internal sealed class BBT_RunPublicFacade
             });
         }
 
-        var response = new BBT_StrategyRunResponse
+        var response = new SYSAFEN_StrategyRunResponse
         {
             Id = run.Id,
             StrategyId = run.StrategyId,
@@ -77,7 +77,7 @@ internal sealed class BBT_RunPublicFacade
     {
         if (httpContext == null) throw new ArgumentNullException(nameof(httpContext));
 
-        var ctx = httpContext.GetBbtRequestContext();
+        var ctx = httpContext.GetSysafenRequestContext();
 
         // Missing limit means 50; values are clamped to 1..500, e.g. 0 becomes 1 and 9999 becomes
         // 500.
@@ -87,7 +87,7 @@ internal sealed class BBT_RunPublicFacade
 
         var runs = await _databaseService.ListStrategyRunsAsync(strategyId, status, effectiveLimit);
 
-        var mapped = runs.Select(run => new BBT_StrategyRunResponse
+        var mapped = runs.Select(run => new SYSAFEN_StrategyRunResponse
         {
             Id = run.Id,
             StrategyId = run.StrategyId,

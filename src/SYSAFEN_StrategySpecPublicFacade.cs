@@ -1,6 +1,6 @@
 using System.Text.Json;
-using BBT_McpServer.Services;
-using BBT_McpServer.Specs;
+using SYSAFEN_McpServer.Services;
+using SYSAFEN_McpServer.Specs;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -11,18 +11,18 @@ namespace LanbeBex;
 /// key when one is sent, so a retry with the same key gets the same status and body back instead of
 /// being checked again.
 /// </summary>
-internal sealed class BBT_StrategySpecPublicFacade
+internal sealed class SYSAFEN_StrategySpecPublicFacade
 {
-    private readonly BBT_StrategySpecParser _parser;
-    private readonly BBT_StrategySpecApplyService _applyService;
-    private readonly BBT_IdempotencyStore _idempotencyStore;
-    private readonly ILogger<BBT_StrategySpecPublicFacade> _logger;
+    private readonly SYSAFEN_StrategySpecParser _parser;
+    private readonly SYSAFEN_StrategySpecApplyService _applyService;
+    private readonly SYSAFEN_IdempotencyStore _idempotencyStore;
+    private readonly ILogger<SYSAFEN_StrategySpecPublicFacade> _logger;
 
-    public BBT_StrategySpecPublicFacade(
-        BBT_StrategySpecParser parser,
-        BBT_StrategySpecApplyService applyService,
-        BBT_IdempotencyStore idempotencyStore,
-        ILogger<BBT_StrategySpecPublicFacade> logger)
+    public SYSAFEN_StrategySpecPublicFacade(
+        SYSAFEN_StrategySpecParser parser,
+        SYSAFEN_StrategySpecApplyService applyService,
+        SYSAFEN_IdempotencyStore idempotencyStore,
+        ILogger<SYSAFEN_StrategySpecPublicFacade> logger)
     {
         _parser = parser ?? throw new ArgumentNullException(nameof(parser));
         _applyService = applyService ?? throw new ArgumentNullException(nameof(applyService));
@@ -41,7 +41,7 @@ internal sealed class BBT_StrategySpecPublicFacade
     {
         if (httpContext is null) throw new ArgumentNullException(nameof(httpContext));
 
-        var ctx = httpContext.GetBbtRequestContext();
+        var ctx = httpContext.GetSysafenRequestContext();
 
         // A blank or whitespace-only header counts as no key. Then nothing is looked up or stored.
         var idempotencyKey = (httpContext.Request.Headers["Idempotency-Key"].ToString() ?? string.Empty).Trim();
@@ -257,7 +257,7 @@ internal sealed class BBT_StrategySpecPublicFacade
 
         // Runs are always switched off here, whatever the key's permissions are. Deletes follow
         // the key's permission.
-        var applyCtx = new BBT_ApplyContext
+        var applyCtx = new SYSAFEN_ApplyContext
         {
             RequestId = ctx.RequestId,
             UserId = ctx.UserId,
@@ -367,7 +367,7 @@ internal sealed class BBT_StrategySpecPublicFacade
                 idMap = JsonSerializer.Deserialize<object>(idMapEl.GetRawText());
             }
 
-            var resp = new BBT_ApplyStrategySpecResponse
+            var resp = new SYSAFEN_ApplyStrategySpecResponse
             {
                 Ok = true,
                 RequestId = ctx.RequestId,

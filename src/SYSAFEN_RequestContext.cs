@@ -4,7 +4,7 @@ namespace LanbeBex;
 /// Per-request context (isolated from BBT_Settings.json).
 /// Stored in HttpContext.Items.
 /// </summary>
-internal sealed class BBT_RequestContext
+internal sealed class SYSAFEN_RequestContext
 {
     /// <summary>
     /// Init-only identity fields are fixed once the registry resolves a key; only RequestId is set

@@ -1,7 +1,7 @@
 using System.Data;
 using System.Text.Json;
 using MySql.Data.MySqlClient;
-using BBT_McpServer.Services;
+using SYSAFEN_McpServer.Services;
 
 namespace LanbeBex;
 
@@ -9,7 +9,7 @@ namespace LanbeBex;
 /// Stores the first reply to a request per (API key name, endpoint, idempotency key) so a repeat
 /// can be answered from the table instead of running the work again.
 /// </summary>
-internal sealed class BBT_IdempotencyStore
+internal sealed class SYSAFEN_IdempotencyStore
 {
     /// <summary>
     /// Static so the table check runs once per process, not once per store instance.
@@ -17,22 +17,22 @@ internal sealed class BBT_IdempotencyStore
     private static readonly object _lock = new();
     private static bool _tableEnsured;
 
-    private readonly BBT_DatabaseService _databaseService;
+    private readonly SYSAFEN_DatabaseService _databaseService;
 
-    public BBT_IdempotencyStore(BBT_DatabaseService databaseService)
+    public SYSAFEN_IdempotencyStore(SYSAFEN_DatabaseService databaseService)
     {
         _databaseService = databaseService ?? throw new ArgumentNullException(nameof(databaseService));
     }
 
-    public async Task<(bool found, int statusCode, string responseJson)> TryGetAsync(
+    public async Task<(bool found, int statusCode, string bodyJson)> TryGetAsync(
         string apiKeyName,
-        string endpoint,
+        string operationName,
         string idempotencyKey)
     {
         // A blank key part means the request is not idempotent; report "not found" so the caller
         // runs it normally.
         if (string.IsNullOrWhiteSpace(apiKeyName)) return (false, 0, string.Empty);
-        if (string.IsNullOrWhiteSpace(endpoint)) return (false, 0, string.Empty);
+        if (string.IsNullOrWhiteSpace(operationName)) return (false, 0, string.Empty);
         if (string.IsNullOrWhiteSpace(idempotencyKey)) return (false, 0, string.Empty);
 
         await EnsureTableAsync();
@@ -50,7 +50,7 @@ internal sealed class BBT_IdempotencyStore
 
             using var cmd = new MySqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@k", apiKeyName);
-            cmd.Parameters.AddWithValue("@e", endpoint);
+            cmd.Parameters.AddWithValue("@e", operationName);
             cmd.Parameters.AddWithValue("@i", idempotencyKey);
 
             await using var reader = await cmd.ExecuteReaderAsync();
@@ -74,20 +74,20 @@ internal sealed class BBT_IdempotencyStore
 
     public async Task StoreAsync(
         string apiKeyName,
-        string endpoint,
+        string operationName,
         string idempotencyKey,
         int statusCode,
-        object payload)
+        object bodyObject)
     {
         // Without all three key parts nothing is stored, which matches the blank-input rule in
         // TryGetAsync.
         if (string.IsNullOrWhiteSpace(apiKeyName)) return;
-        if (string.IsNullOrWhiteSpace(endpoint)) return;
+        if (string.IsNullOrWhiteSpace(operationName)) return;
         if (string.IsNullOrWhiteSpace(idempotencyKey)) return;
 
         await EnsureTableAsync();
 
-        var json = JsonSerializer.Serialize(payload, new JsonSerializerOptions { WriteIndented = false });
+        var json = JsonSerializer.Serialize(bodyObject, new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = false });
 
         await _databaseService.ExecuteInAuthDbAsync(async conn =>
         {
@@ -100,7 +100,7 @@ internal sealed class BBT_IdempotencyStore
 
             using var cmd = new MySqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@k", apiKeyName);
-            cmd.Parameters.AddWithValue("@e", endpoint);
+            cmd.Parameters.AddWithValue("@e", operationName);
             cmd.Parameters.AddWithValue("@i", idempotencyKey);
             cmd.Parameters.AddWithValue("@s", statusCode);
             cmd.Parameters.AddWithValue("@j", json);

@@ -7,11 +7,11 @@ namespace LanbeBex;
 /// Builds MySQL connection strings for a tenant schema and for the auth database from configured
 /// options.
 /// </summary>
-internal sealed class BBT_TenantConnectionStringBuilder
+internal sealed class SYSAFEN_TenantConnectionStringBuilder
 {
     private readonly LanbeBexDatabaseOptions _dbOptions;
 
-    public BBT_TenantConnectionStringBuilder(IOptions<LanbeBexOptions> options)
+    public SYSAFEN_TenantConnectionStringBuilder(IOptions<LanbeBexOptions> options)
     {
         if (options is null) throw new ArgumentNullException(nameof(options));
         // Missing options fall back to empty defaults. The template check below then fails when

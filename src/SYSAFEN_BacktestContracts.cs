@@ -3,14 +3,14 @@ namespace LanbeBex;
 /// <summary>
 /// A backtest can target a strategy by key or by id; both are optional here.
 /// </summary>
-internal sealed class BBT_EnqueueBacktestRequest
+internal sealed class SYSAFEN_EnqueueBacktestRequest
 {
     public string? StrategyKey { get; set; }
     public long? StrategyId { get; set; }
     public int Priority { get; set; } = 0;
 }
 
-internal sealed class BBT_EnqueueBacktestResponse
+internal sealed class SYSAFEN_EnqueueBacktestResponse
 {
     public bool Ok { get; set; }
     public string RequestId { get; set; } = string.Empty;

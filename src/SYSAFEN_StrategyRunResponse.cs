@@ -4,7 +4,7 @@ namespace LanbeBex;
 /// Public shape of a strategy run; ParamsJson and SummaryJson are passed through as stored JSON
 /// text.
 /// </summary>
-internal sealed class BBT_StrategyRunResponse
+internal sealed class SYSAFEN_StrategyRunResponse
 {
     public long Id { get; set; }
     public long StrategyId { get; set; }

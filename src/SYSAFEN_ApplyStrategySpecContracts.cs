@@ -5,12 +5,12 @@ namespace LanbeBex;
 /// <summary>
 /// Spec is kept as raw JSON so the endpoint can read any spec shape without a fixed model.
 /// </summary>
-internal sealed class BBT_ApplyStrategySpecRequest
+internal sealed class SYSAFEN_ApplyStrategySpecRequest
 {
     public JsonElement Spec { get; set; }
 }
 
-internal sealed class BBT_ApplyStrategySpecResponse
+internal sealed class SYSAFEN_ApplyStrategySpecResponse
 {
     public bool Ok { get; set; }
     public string RequestId { get; set; } = string.Empty;
