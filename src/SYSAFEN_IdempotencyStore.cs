@@ -111,8 +111,8 @@ internal sealed class SYSAFEN_IdempotencyStore
 
     private async Task EnsureTableAsync()
     {
-        // The flag is set before the CREATE runs, so a failed CREATE is never retried in this
-        // process.
+        // The flag is set before the CREATE runs and cleared again if it fails, so the next call
+        // retries.
         if (_tableEnsured) return;
 
         lock (_lock)
@@ -147,6 +147,7 @@ internal sealed class SYSAFEN_IdempotencyStore
         catch
         {
             // If DB creation is not allowed, the endpoints will fail on first use.
+            _tableEnsured = false;
         }
     }
 }

@@ -116,7 +116,8 @@ internal sealed class SYSAFEN_StrategySpecPublicFacade
         }
 
         // apply_mode darf nur merge sein
-        var applyMode = (obj["apply_mode"] as System.Text.Json.Nodes.JsonValue)?.GetValue<string>() ?? "merge";
+        // A non-string apply_mode passes here as merge; the spec parser then rejects it.
+        var applyMode = obj["apply_mode"] is System.Text.Json.Nodes.JsonValue modeValue && modeValue.TryGetValue<string>(out var mode) ? mode : "merge";
         applyMode = (applyMode ?? string.Empty).Trim().ToLowerInvariant();
         if (applyMode.Length == 0) applyMode = "merge";
 
