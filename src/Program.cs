@@ -48,11 +48,11 @@ internal class Program
             // Throws if the request context middleware has not stored a context, so any endpoint
             // taking this service requires a resolved API key.
             var ctx = httpContext.GetSysafenRequestContext();
-            var builder = serviceProvider.GetRequiredService<SYSAFEN_TenantConnectionStringBuilder>();
-            var connectionString = builder.BuildUserDbConnectionString(ctx.UserSchema);
+            var connectionStringBuilder = serviceProvider.GetRequiredService<SYSAFEN_TenantConnectionStringBuilder>();
+            var connectionString = connectionStringBuilder.BuildUserDbConnectionString(ctx.UserSchema);
             var logger = serviceProvider.GetRequiredService<ILogger<SYSAFEN_DatabaseService>>();
 
-            return new SYSAFEN_DatabaseService(connectionString, builder.BuildAuthDbConnectionString(connectionString), logger);
+            return new SYSAFEN_DatabaseService(connectionString, connectionStringBuilder.BuildAuthDbConnectionString(connectionString), logger);
         });
 
         builder.Services.AddScoped<SYSAFEN_StrategySpecApplyService>();
