@@ -56,10 +56,8 @@ internal sealed class SYSAFEN_IdempotencyStore
             await using var reader = await cmd.ExecuteReaderAsync();
             if (await reader.ReadAsync())
             {
-                var ord1 = reader.GetOrdinal("status_code");
-                var ord2 = reader.GetOrdinal("response_json");
-                storedStatus = reader.GetInt32(ord1);
-                storedJson = reader.GetString(ord2);
+                storedStatus = reader.GetInt32(reader.GetOrdinal("status_code"));
+                storedJson = reader.GetString(reader.GetOrdinal("response_json"));
             }
         });
 
