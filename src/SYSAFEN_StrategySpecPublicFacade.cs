@@ -318,7 +318,7 @@ internal sealed class SYSAFEN_StrategySpecPublicFacade
 
                 // When there is no error object, the raw service JSON is returned to the client
                 // inside mcp_error.
-                var err2 = new LanbeBexError
+                var applyFailedError = new LanbeBexError
                 {
                     Code = "APPLY_FAILED",
                     Message = "apply_strategy_spec fehlgeschlagen.",
@@ -333,11 +333,11 @@ internal sealed class SYSAFEN_StrategySpecPublicFacade
                         operationName: "apply_strategy_spec",
                         idempotencyKey: idempotencyKey,
                         statusCode: StatusCodes.Status400BadRequest,
-                        bodyObject: err2
+                        bodyObject: applyFailedError
                     ).ConfigureAwait(false);
                 }
 
-                return (false, Results.BadRequest(err2));
+                return (false, Results.BadRequest(applyFailedError));
             }
 
             var strategyId = 0L;
