@@ -41,8 +41,8 @@ internal sealed class LanbeBexDatabaseOptions
 {
     /// <summary>
     /// Template for connection string to a specific user DB.
-    /// Example: "Server=localhost;Database={0};User ID=root;Password=...;;SslMode=Preferred;Pooling=True;MinimumPoolSize=5;MaximumPoolSize=100".
-    /// The {0} placeholder must be present and will be replaced with the user's DatabaseName.
+    /// Example: "Server=localhost;Database={schema};User ID=root;Password=...;;SslMode=Preferred;Pooling=True;MinimumPoolSize=5;MaximumPoolSize=100".
+    /// The {schema} placeholder must be present and will be replaced with the key's UserSchema.
     /// </summary>
     public string UserDbConnectionStringTemplate { get; set; } = string.Empty;
 
